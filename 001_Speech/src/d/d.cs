@@ -1,4 +1,6 @@
 using System;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Runtime.Serialization;
 
 namespace d
@@ -42,5 +44,40 @@ namespace d
         public ModuleLoadException(string message) : base(message)
         {
         }
+    }
+
+    [Serializable]
+    internal class ModuleLoadExceptionHandlerException : ModuleLoadException
+    {
+        /// <summary>
+        /// The exception raised while handling the one that stopped the load, or null.
+        /// </summary>
+        public System.Exception NestedException { get; }
+
+        public ModuleLoadExceptionHandlerException(string message, System.Exception innerException, System.Exception nestedException) : base(message, innerException)
+        {
+            NestedException = nestedException;
+        }
+    }
+
+    internal enum Progress
+    {
+        NotInitialized
+    }
+
+    /// <summary>
+    /// Starts with the handle block that the load stages write their messages to.
+    /// </summary>
+    [NativeCppClass]
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    internal struct LanguageSupport
+    {
+    }
+
+    /// <summary>
+    /// Names this module for GetThisModuleHandle.
+    /// </summary>
+    internal class ThisModule
+    {
     }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics.Contracts;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Security;
 using System.Security.Permissions;
 
@@ -34,6 +36,9 @@ namespace Speech
         unsafe _iobuf* logStream;
         unsafe sbyte* logFile;
 
+        // コールバックに渡す自分自身
+        GCHandle self;
+
         // Pass1の進捗通知
         public event EventHandler<ProgressEventArgs> Pass1Progress;
 
@@ -52,6 +57,42 @@ namespace Speech
         // recdata/recogの生成。
         public Recognition()
         {
+            unsafe
+            {
+                self = GCHandle.Alloc(this);
+                logFile = (sbyte*)Marshal.StringToCoTaskMemUTF8(Path.Combine(Path.GetTempPath(), "Speech.log"));
+                logStream = Module1.fopen(logFile, "w");
+                Module1.jlog_set_output(logStream);
+                Module1.j_add_option("-charconv", 2, &NativeCallbacks.opt_charconv);
+                __Jconf__* jconf = Module1.j_config_load_file_new(Path.Combine(Path.GetDirectoryName(typeof(Recognition).Assembly.Location), "Speech.jconf"));
+                if (jconf != null)
+                {
+                    recog = Module1.j_create_instance_from_jconf(jconf);
+                    if (recog == null)
+                        Module1.j_jconf_free(jconf);
+                }
+                if (recog == null)
+                {
+                    FreeRecog();
+                    throw new RecognitionException("The engine could not be created from Speech.jconf.");
+                }
+                Module1.j_adin_init_user(recog, &NativeCallbacks.ReadRawdata);
+                Module1.callback_add(recog, Module1.CALLBACK_EVENT_PASS1_FRAME, &NativeCallbacks.OnPass1Frame, (void*)GCHandle.ToIntPtr(self));
+                Module1.callback_add(recog, Module1.CALLBACK_RESULT, &NativeCallbacks.OnResult, (void*)GCHandle.ToIntPtr(self));
+            }
+        }
+
+        // 16kHz・16bit・モノラルの音声を認識する。
+        public void Recognize(short[] data)
+        {
+            rawdata = data;
+            rawdataIndex = 0;
+            unsafe
+            {
+                Module1.jlog_set_output(logStream);
+                if (Module1.j_open_stream(recog, null) < 0 || Module1.j_recognize_stream(recog) < 0)
+                    throw new RecognitionException("The engine failed to recognize the samples.");
+            }
         }
 
         // recdata/recogの解放。
@@ -64,9 +105,13 @@ namespace Speech
                 __Recog__* pRecog = recog;
                 if (pRecog != null)
                     Module1.j_recog_free(pRecog);
+                // The engine must not write to the stream once it is closed.
+                Module1.jlog_set_output(null);
                 _iobuf* pStream = logStream;
                 if (pStream != null)
                     Module1.fclose(pStream);
+                Marshal.FreeCoTaskMem((IntPtr)logFile);
+                self.Free();
             }
         }
 
