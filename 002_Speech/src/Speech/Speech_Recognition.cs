@@ -72,21 +72,23 @@ namespace Speech
             Recognition recognition = (Recognition)GCHandle.FromIntPtr((IntPtr)data).Target;
             Encoding encoding = Encoding.GetEncoding((int)from_cp);
             Word[] words = new Word[recog->word_num];
-            using Analysis analysis = Analysis.Create(Recognition.rawdata, 16000);
-            for (int i = 0; i < words.Length; i++)
+            using (Analysis analysis = Analysis.Create(Recognition.rawdata, 16000))
             {
-                __Word__* word = &recog->word[i];
-                // 単語名の最後の「+」以降が品詞（例: 今日+キョウ+名詞-普通名詞 の 名詞）
-                string name = encoding.GetString(MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)word->wname));
-                string category = name.Contains('+') ? name.Substring(name.LastIndexOf('+') + 1).Split('-')[0] : "";
-                string text = encoding.GetString(MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)word->woutput));
-                // 1フレームは 10 ms
-                words[i] = new Word(text, category, word->begin_frame * 0.01, (word->end_frame - word->begin_frame + 1) * 0.01, word->confidence);
-                double[] f0 = analysis.F0(words[i].Offset, words[i].Span);
-                double mean = Analysis.Mean(f0);
-                words[i].Volume = analysis.Volume(words[i].Offset, words[i].Span);
-                words[i].F0Mean = mean;
-                words[i].F0Skew = Analysis.Skewness(f0, mean);
+                for (int i = 0; i < words.Length; i++)
+                {
+                    __Word__* word = &recog->word[i];
+                    // 単語名の最後の「+」以降が品詞（例: 今日+キョウ+名詞-普通名詞 の 名詞）
+                    string name = encoding.GetString(MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)word->wname));
+                    string category = name.Contains('+') ? name.Substring(name.LastIndexOf('+') + 1).Split('-')[0] : "";
+                    string text = encoding.GetString(MemoryMarshal.CreateReadOnlySpanFromNullTerminated((byte*)word->woutput));
+                    // 1フレームは 10 ms
+                    words[i] = new Word(text, category, word->begin_frame * 0.01, (word->end_frame - word->begin_frame + 1) * 0.01, word->confidence);
+                    double[] f0 = analysis.F0(words[i].Offset, words[i].Span);
+                    double mean = Analysis.Mean(f0);
+                    words[i].Volume = analysis.Volume(words[i].Offset, words[i].Span);
+                    words[i].F0Mean = mean;
+                    words[i].F0Skew = Analysis.Skewness(f0, mean);
+                }
             }
             recognition.RaisePass2ResultEvent(words);
         }
