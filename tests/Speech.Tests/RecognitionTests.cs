@@ -62,6 +62,9 @@ namespace Speech.Tests
         [Fact]
         public void DisposeClosesTheEngineLog()
         {
+            Recognition twice = new Recognition();
+            twice.Dispose();
+            twice.Dispose();
             Recognize(false);
 
             Assert.Contains("INFO:", File.ReadAllText(Path.Combine(Path.GetTempPath(), "Speech.log")));

@@ -101,17 +101,21 @@ namespace Speech
             unsafe
             {
                 // The engine and the log stream are freed independently; either may be null if
-                // setup did not create it.
+                // setup did not create it or an earlier call freed it.
                 __Recog__* pRecog = recog;
+                recog = null;
                 if (pRecog != null)
                     Module1.j_recog_free(pRecog);
                 // The engine must not write to the stream once it is closed.
                 Module1.jlog_set_output(null);
                 _iobuf* pStream = logStream;
+                logStream = null;
                 if (pStream != null)
                     Module1.fclose(pStream);
                 Marshal.FreeCoTaskMem((IntPtr)logFile);
-                self.Free();
+                logFile = null;
+                if (self.IsAllocated)
+                    self.Free();
             }
         }
 
