@@ -7,45 +7,45 @@ using System.Runtime.InteropServices;
 
 internal partial class Module1
 {
-    internal static bool jq;
+    internal static bool perProcessInitialized;
 
-    internal static bool jw;
+    internal static bool nativeInitialized;
 
-    internal static bool jo;
+    internal static bool processStartupFlag;
 
-    internal static bool jt;
+    internal static bool nativeStartedByModule;
 
-    internal static int jr;
+    internal static int domainCount;
 
-    internal unsafe static delegate*<void>* lu;
+    internal unsafe static delegate*<void>* __onexitbegin_m;
 
-    internal unsafe static delegate*<void>* ly;
+    internal unsafe static delegate*<void>* __onexitend_m;
 
-    internal static ulong lv;
+    internal static ulong __exit_list_size;
 
     internal static uint __scrt_native_dllmain_reason;
 
     internal static __scrt_native_startup_state __scrt_current_native_startup_state;
 
-    internal static bool qy()
+    internal static bool HasPerProcess()
     {
         return false;
     }
 
-    internal static bool qz()
+    internal static bool HasNative()
     {
         return false;
     }
 
-    internal static void rc()
+    internal static void InitializeDefaultDomainCore()
     {
     }
 
-    internal unsafe static void rq(d.LanguageSupport* support)
+    internal unsafe static void InitializeCore(d.LanguageSupport* support)
     {
     }
 
-    internal static void rt()
+    internal static void UninitializeDefaultDomain()
     {
     }
 
@@ -61,18 +61,18 @@ internal partial class Module1
     {
     }
 
-    internal unsafe static void sg(object value)
+    internal unsafe static void StoreLockHandle(object value)
     {
         lockHandle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
     }
 
-    internal static object sh()
+    internal static object GetLockObject()
     {
         ValueType handle = GetLockHandle();
         return handle != null ? ((GCHandle)handle).Target : null;
     }
 
-    internal unsafe static void si()
+    internal unsafe static void FreeLockHandle()
     {
         ValueType handle = GetLockHandle();
         if (handle != null)

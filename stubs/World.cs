@@ -8,13 +8,13 @@ using NWaves.Features;
 internal partial class Module1
 {
     // The randn state, starting at the seed that randn_reseed restores.
-    internal static uint ih = 123456789u;
+    internal static uint randn_x = 123456789u;
 
-    internal static uint ik = 362436069u;
+    internal static uint randn_y = 362436069u;
 
-    internal static uint ii = 521288629u;
+    internal static uint randn_z = 521288629u;
 
-    internal static uint ij = 88675123u;
+    internal static uint randn_w = 88675123u;
 
     internal unsafe static void cftfsub(int n, double* a, int* ip, int nw, double* w)
     {
@@ -26,9 +26,9 @@ internal partial class Module1
         throw new NotSupportedException("cftbsub is not part of the WORLD stand-in.");
     }
 
-    internal unsafe static double qn(double* power_spectrum, double* numerator_i, int fft_size, int fs, double initial_f0, int number_of_harmonics)
+    internal unsafe static double FixF0(double* power_spectrum, double* numerator_i, int fft_size, int fs, double initial_f0, int number_of_harmonics)
     {
-        throw new NotSupportedException("qn is not part of the WORLD stand-in.");
+        throw new NotSupportedException("FixF0 is not part of the WORLD stand-in.");
     }
 
     /// <summary>

@@ -278,7 +278,7 @@ internal partial class Module1
     /// The predicate is not used. The test is a plain &lt;, so NaN is never less than anything.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IsLess(std.m* predicate, double* _Left, double* _Right)
+    internal unsafe static bool IsLess(std.less* predicate, double* _Left, double* _Right)
     {
         int less;
         if (*_Left < *_Right)
@@ -308,7 +308,7 @@ internal partial class Module1
     /// Sorts the three values ascending in place with at most three comparisons, leaving the median
     /// at _Mid. The predicate is ignored, and equal values are never swapped.
     /// </summary>
-    internal unsafe static void SortThree(double* _First, double* _Mid, double* _Last, std.m* _Pred)
+    internal unsafe static void SortThree(double* _First, double* _Mid, double* _Last, std.less* _Pred)
     {
         double first;
         double last;
@@ -430,10 +430,10 @@ internal partial class Module1
     /// </summary>
     internal static void randn_reseed()
     {
-        ih = 123456789u;
-        ik = 362436069u;
-        ii = 521288629u;
-        ij = 88675123u;
+        randn_x = 123456789u;
+        randn_y = 362436069u;
+        randn_z = 521288629u;
+        randn_w = 88675123u;
     }
 
     /// <summary>
@@ -447,56 +447,56 @@ internal partial class Module1
         uint firstSum = 0u;
         uint secondSum = 0u;
         // Each block is one xorshift128 step: the oldest word is shifted and mixed, the state
-        // words rotate, and the result is folded into ij.
-        uint mix = ih << 11;
-        mix ^= ih;
-        ih = ik;
-        ik = ii;
-        ii = ij;
-        ij = (ij >> 11 ^ mix) >> 8 ^ ij ^ mix;
-        uint extraSum = ij >> 4;
+        // words rotate, and the result is folded into randn_w.
+        uint mix = randn_x << 11;
+        mix ^= randn_x;
+        randn_x = randn_y;
+        randn_y = randn_z;
+        randn_z = randn_w;
+        randn_w = (randn_w >> 11 ^ mix) >> 8 ^ randn_w ^ mix;
+        uint extraSum = randn_w >> 4;
         // Five passes of two draws each, plus one draw before and one after the loop, make twelve.
         uint remaining = 5u;
         do
         {
-            uint innerMix = ih << 11;
-            innerMix ^= ih;
-            ih = ik;
-            ik = ii;
-            ii = ij;
-            ij = (ij >> 11 ^ innerMix) >> 8 ^ ij ^ innerMix;
-            firstSum += ij >> 4;
-            mix = ih << 11;
-            mix ^= ih;
-            ih = ik;
-            ik = ii;
-            ii = ij;
-            ij = (ij >> 11 ^ mix) >> 8 ^ ij ^ mix;
-            secondSum += ij >> 4;
+            uint innerMix = randn_x << 11;
+            innerMix ^= randn_x;
+            randn_x = randn_y;
+            randn_y = randn_z;
+            randn_z = randn_w;
+            randn_w = (randn_w >> 11 ^ innerMix) >> 8 ^ randn_w ^ innerMix;
+            firstSum += randn_w >> 4;
+            mix = randn_x << 11;
+            mix ^= randn_x;
+            randn_x = randn_y;
+            randn_y = randn_z;
+            randn_z = randn_w;
+            randn_w = (randn_w >> 11 ^ mix) >> 8 ^ randn_w ^ mix;
+            secondSum += randn_w >> 4;
             remaining--;
         }
         while (remaining > 0);
-        uint lastMix = ih << 11;
-        lastMix ^= ih;
-        ih = ik;
-        ik = ii;
-        ii = ij;
-        ij = (ij >> 11 ^ lastMix) >> 8 ^ ij ^ lastMix;
-        extraSum += ij >> 4;
+        uint lastMix = randn_x << 11;
+        lastMix ^= randn_x;
+        randn_x = randn_y;
+        randn_y = randn_z;
+        randn_z = randn_w;
+        randn_w = (randn_w >> 11 ^ lastMix) >> 8 ^ randn_w ^ lastMix;
+        extraSum += randn_w >> 4;
         return (secondSum + firstSum + extraSum) * 3.725290298461914E-9 - 6.0;
     }
 
     /// <summary>
-    /// Runs qn twice, seeding the second pass with the first result. A first result that is not
+    /// Runs FixF0 twice, seeding the second pass with the first result. A first result that is not
     /// positive or exceeds twice initial_f0 returns 0.0 instead; for example, with initial_f0 of
     /// 100, anything above 200 is rejected.
     /// </summary>
     internal unsafe static double EstimateRefinedF0(double* power_spectrum, double* numerator_i, int fft_size, int fs, double initial_f0)
     {
-        double estimate = qn(power_spectrum, numerator_i, fft_size, fs, initial_f0, 2);
+        double estimate = FixF0(power_spectrum, numerator_i, fft_size, fs, initial_f0, 2);
         if (!(estimate <= 0.0) && !(estimate > initial_f0 * 2.0))
         {
-            return qn(power_spectrum, numerator_i, fft_size, fs, estimate, 6);
+            return FixF0(power_spectrum, numerator_i, fft_size, fs, estimate, 6);
         }
         return 0.0;
     }
@@ -548,7 +548,7 @@ internal partial class Module1
     internal static bool NeedsInitialization()
     {
         byte needed;
-        if ((qy() && !jq) || (qz() && !jw && (int)__scrt_current_native_startup_state == 0))
+        if ((HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && (int)__scrt_current_native_startup_state == 0))
         {
             needed = 1;
         }
@@ -562,7 +562,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool GetStartupFlag()
     {
-        return jo;
+        return processStartupFlag;
     }
 
     internal static void ResetDomainInitialized()
@@ -605,15 +605,15 @@ internal partial class Module1
     {
         // The message set here is what ThrowModuleLoadException reports if this stage fails, so
         // each stage overwrites it before doing its work.
-        SetHandleMessage((bp*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        rc();
+        SetHandleMessage((gcroot*)support, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
+        InitializeDefaultDomainCore();
     }
 
     [DebuggerStepThrough]
     [SecurityCritical]
     internal unsafe static void RegisterUnloadEvents(d.LanguageSupport* support)
     {
-        SetHandleMessage((bp*)support, "The C++ module failed to load during registration for the unload events.\n");
+        SetHandleMessage((gcroot*)support, "The C++ module failed to load during registration for the unload events.\n");
         RegisterUnloadHandler(OnDomainUnload);
     }
 
@@ -624,27 +624,28 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Exit callbacks run before _cexit. The native startup state is reset, together with jt, only
-    /// when jt was set.
+    /// Exit callbacks run before _cexit. The native startup state is reset, together with
+    /// nativeStartedByModule, only when nativeStartedByModule was set.
     /// </summary>
     [SecurityCritical]
     internal unsafe static int UninitializeNative(void* cookie)
     {
         _exit_callback();
-        jq = false;
-        if (jt)
+        perProcessInitialized = false;
+        if (nativeStartedByModule)
         {
             _cexit();
             __scrt_current_native_startup_state = __scrt_native_startup_state.uninitialized;
-            jt = false;
+            nativeStartedByModule = false;
         }
-        jw = false;
+        nativeInitialized = false;
         return 0;
     }
 
     /// <summary>
     /// Only the first caller after domainInitialized is set gets through, until ResetUnloadStarted
-    /// clears the flag. App-exit callbacks run before rt, and rt runs only when jr drops to zero.
+    /// clears the flag. App-exit callbacks run before UninitializeDefaultDomain, and
+    /// UninitializeDefaultDomain runs only when domainCount drops to zero.
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [PrePrepareMethod]
@@ -653,18 +654,18 @@ internal partial class Module1
     {
         if (domainInitialized != 0 && Interlocked.Exchange(ref unloadStarted, 1) == 0)
         {
-            bool lastDomain = Interlocked.Decrement(ref jr) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
             if (lastDomain)
             {
-                rt();
+                UninitializeDefaultDomain();
             }
         }
     }
 
     /// <summary>
-    /// Undoes the jr increment made by Initialize. Any failure here is rethrown as a nested
-    /// module-load exception that still carries the original exception.
+    /// Undoes the domainCount increment made by Initialize. Any failure here is rethrown as a
+    /// nested module-load exception that still carries the original exception.
     /// </summary>
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     [SecurityCritical]
@@ -673,11 +674,11 @@ internal partial class Module1
     {
         try
         {
-            bool lastDomain = Interlocked.Decrement(ref jr) == 0;
+            bool lastDomain = Interlocked.Decrement(ref domainCount) == 0;
             RunAppExitCallbacks();
             if (lastDomain)
             {
-                rt();
+                UninitializeDefaultDomain();
             }
         }
         catch (Exception ex)
@@ -693,14 +694,14 @@ internal partial class Module1
     [SecurityCritical]
     internal unsafe static d.LanguageSupport* CreateLanguageSupport(d.LanguageSupport* support)
     {
-        AllocateHandle((bp*)support);
+        AllocateHandle((gcroot*)support);
         return support;
     }
 
     [SecurityCritical]
     internal unsafe static void DestroyLanguageSupport(d.LanguageSupport* support)
     {
-        FreeHandle((bp*)support);
+        FreeHandle((gcroot*)support);
     }
 
     [DebuggerStepThrough]
@@ -708,27 +709,27 @@ internal partial class Module1
     [ReliabilityContract(Consistency.WillNotCorruptState, Cer.Success)]
     internal unsafe static void Initialize(d.LanguageSupport* support)
     {
-        // created records whether jr was incremented, so the catch blocks undo it through Cleanup
-        // only when it happened.
+        // created records whether domainCount was incremented, so the catch blocks undo it through
+        // Cleanup only when it happened.
         bool created = false;
         RuntimeHelpers.PrepareConstrainedRegions();
         try
         {
-            SetHandleMessage((bp*)support, "The C++ module failed to load.\n");
+            SetHandleMessage((gcroot*)support, "The C++ module failed to load.\n");
             RuntimeHelpers.PrepareConstrainedRegions();
             // The increment and the flag sit in a finally inside a constrained region. This way a
-            // thread abort cannot land between them and leave jr raised while created is still
-            // false.
+            // thread abort cannot land between them and leave domainCount raised while created is
+            // still false.
             try
             {
             }
             finally
             {
-                Interlocked.Increment(ref jr);
+                Interlocked.Increment(ref domainCount);
                 created = true;
             }
 
-            rq(support);
+            InitializeCore(support);
         }
         catch (Exception ex)
         {
@@ -739,7 +740,7 @@ internal partial class Module1
 
             // The message is read back from the handle, so it names the last stage that set it
             // before the failure.
-            ThrowModuleLoadException(GetHandleMessage((bp*)support), ex);
+            ThrowModuleLoadException(GetHandleMessage((gcroot*)support), ex);
         }
         catch
         {
@@ -748,7 +749,7 @@ internal partial class Module1
                 Cleanup(support, null);
             }
 
-            ThrowModuleLoadException(GetHandleMessage((bp*)support), null);
+            ThrowModuleLoadException(GetHandleMessage((gcroot*)support), null);
         }
     }
 
@@ -757,7 +758,7 @@ internal partial class Module1
     /// FreeHandle has zeroed them, the cast to GCHandle throws.
     /// </summary>
     [SecuritySafeCritical]
-    internal unsafe static string GetHandleMessage(bp* handle)
+    internal unsafe static string GetHandleMessage(gcroot* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -766,11 +767,11 @@ internal partial class Module1
 
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static bp* SetHandleMessage(bp* handle, string t)
+    internal unsafe static gcroot* SetHandleMessage(gcroot* handle, string message)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
-        gCHandle.Target = t;
+        gCHandle.Target = message;
         return handle;
     }
 
@@ -780,7 +781,7 @@ internal partial class Module1
     /// </summary>
     [DebuggerStepThrough]
     [SecurityCritical]
-    internal unsafe static void FreeHandle(bp* handle)
+    internal unsafe static void FreeHandle(gcroot* handle)
     {
         IntPtr value = new IntPtr(*(long*)handle);
         GCHandle gCHandle = (GCHandle)value;
@@ -793,7 +794,7 @@ internal partial class Module1
     /// </summary>
     [SecuritySafeCritical]
     [DebuggerStepThrough]
-    internal unsafe static bp* AllocateHandle(bp* handle)
+    internal unsafe static gcroot* AllocateHandle(gcroot* handle)
     {
         IntPtr intPtr = (IntPtr)GCHandle.Alloc(null);
         *(long*)handle = (long)intPtr;
@@ -830,7 +831,7 @@ internal partial class Module1
     internal unsafe static void SetLockObject(object value)
     {
         lockHandle = null;
-        sg(value);
+        StoreLockHandle(value);
     }
 
     [DebuggerStepThrough]
@@ -839,7 +840,7 @@ internal partial class Module1
     internal static bool HasLockObject()
     {
         byte present;
-        if (sh() != null)
+        if (GetLockObject() != null)
         {
             present = 1;
         }
@@ -852,7 +853,7 @@ internal partial class Module1
 
     /// <summary>
     /// The first reference creates the lock object and restarts the count. Each call must be paired
-    /// with RemoveLockReference, and the count reaching zero calls si.
+    /// with RemoveLockReference, and the count reaching zero calls FreeLockHandle.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
@@ -873,7 +874,7 @@ internal partial class Module1
         lockCount--;
         if (lockCount == 0)
         {
-            si();
+            FreeLockHandle();
         }
     }
 
@@ -881,14 +882,14 @@ internal partial class Module1
     [SecurityCritical]
     internal static void EnterLock()
     {
-        Monitor.Enter(sh());
+        Monitor.Enter(GetLockObject());
     }
 
     [SecurityCritical]
     [DebuggerStepThrough]
     internal static void ExitLock()
     {
-        Monitor.Exit(sh());
+        Monitor.Exit(GetLockObject());
     }
 
     /// <summary>
@@ -943,9 +944,9 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// 256 bytes hold 32 eight-byte function pointers, matching the capacity of 32 stored in lv.
-    /// Begin and end start equal and are stored encoded. Returns 0 when AcquireLock reports no lock
-    /// object.
+    /// 256 bytes hold 32 eight-byte function pointers, matching the capacity of 32 stored in
+    /// __exit_list_size. Begin and end start equal and are stored encoded. Returns 0 when
+    /// AcquireLock reports no lock object.
     /// </summary>
     [SecurityCritical]
     [DebuggerStepThrough]
@@ -956,9 +957,9 @@ internal partial class Module1
         if (AcquireLock() == flag)
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
-            lu = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
-            ly = lu;
-            lv = 32uL;
+            __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
+            __onexitend_m = __onexitbegin_m;
+            __exit_list_size = 32uL;
             initialized = 1;
         }
         return initialized;

@@ -21,7 +21,7 @@ internal struct _EXCEPTION_POINTERS
 /// </summary>
 [NativeCppClass]
 [StructLayout(LayoutKind.Sequential, Size = 8)]
-internal struct bp
+internal struct gcroot
 {
 }
 

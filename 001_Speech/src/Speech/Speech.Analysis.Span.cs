@@ -66,7 +66,7 @@ namespace Speech
         }
 
         // samples と @params を解放する
-        private unsafe void uk()
+        private unsafe void ReleaseNative()
         {
             Module1.FreeNative(samples);
             samples = null;

@@ -18,7 +18,7 @@ namespace Speech
 
         private void Cleanup()
         {
-            uk();
+            ReleaseNative();
         }
 
         /// <summary>
@@ -86,14 +86,14 @@ namespace Speech
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            // disposing true and false take the same release path through uk.
+            // disposing true and false take the same release path through ReleaseNative.
             if (disposing)
             {
-                uk();
+                ReleaseNative();
             }
             else
             {
-                uk();
+                ReleaseNative();
             }
         }
 

@@ -29,7 +29,7 @@ namespace std
     /// </summary>
     [NativeCppClass]
     [StructLayout(LayoutKind.Sequential, Size = 1)]
-    internal struct m
+    internal struct less
     {
     }
 
