@@ -174,7 +174,7 @@ internal partial class Module1
     /// </summary>
     internal static double GetF0FloorForCheapTrick(int fs, int fft_size)
     {
-        return (double)fs * 3.0 / (fft_size - 3.0);
+        return fs * 3.0 / (fft_size - 3.0);
     }
 
     /// <summary>
@@ -280,16 +280,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal unsafe static bool IsLess(std.less* predicate, double* _Left, double* _Right)
     {
-        int less;
-        if (*_Left < *_Right)
-        {
-            less = 1;
-        }
-        else
-        {
-            less = 0;
-        }
-        return less != 0;
+        return *_Left < *_Right;
     }
 
     internal unsafe static void Swap(double* _Left, double* _Right)
@@ -314,16 +305,7 @@ internal partial class Module1
         double last;
         double mid = *_Mid;
         first = *_First;
-        int midLess;
         if (mid < first)
-        {
-            midLess = 1;
-        }
-        else
-        {
-            midLess = 0;
-        }
-        if (midLess != 0)
         {
             double moved = mid;
             *_Mid = first;
@@ -332,31 +314,13 @@ internal partial class Module1
         // _Mid now holds the larger of the first two values. A smaller last value must move into
         // _Mid and then be checked against _First again.
         last = *_Last;
-        int lastLess;
         if (last < *_Mid)
-        {
-            lastLess = 1;
-        }
-        else
-        {
-            lastLess = 0;
-        }
-        if (lastLess != 0)
         {
             double moved = last;
             *_Last = *_Mid;
             *_Mid = moved;
             first = *_First;
-            int movedLess;
             if (moved < first)
-            {
-                movedLess = 1;
-            }
-            else
-            {
-                movedLess = 0;
-            }
-            if (movedLess != 0)
             {
                 *_Mid = first;
                 *_First = moved;
@@ -503,7 +467,7 @@ internal partial class Module1
 
     internal static void ThrowNestedModuleLoadException(System.Exception innerException, System.Exception nestedException)
     {
-        throw new d.ModuleLoadExceptionHandlerException("A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n", innerException, nestedException);
+        throw new d.ModuleLoadExceptionHandlerException(d.ModuleLoadException.Nested, innerException, nestedException);
     }
 
     internal static void ThrowModuleLoadException(string errorMessage)
@@ -524,16 +488,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool __scrt_is_safe_for_managed_code()
     {
-        int safe;
-        if (__scrt_native_dllmain_reason > 1u)
-        {
-            safe = 1;
-        }
-        else
-        {
-            safe = 0;
-        }
-        return safe != 0;
+        return __scrt_native_dllmain_reason > 1u;
     }
 
     [SecuritySafeCritical]
@@ -547,16 +502,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        byte needed;
-        if ((HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && (int)__scrt_current_native_startup_state == 0))
-        {
-            needed = 1;
-        }
-        else
-        {
-            needed = 0;
-        }
-        return needed != 0;
+        return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __scrt_current_native_startup_state == __scrt_native_startup_state.uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -839,16 +785,7 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool HasLockObject()
     {
-        byte present;
-        if (GetLockObject() != null)
-        {
-            present = 1;
-        }
-        else
-        {
-            present = 0;
-        }
-        return present != 0;
+        return GetLockObject() != null;
     }
 
     /// <summary>
@@ -952,9 +889,8 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_m()
     {
-        bool flag = true;
         int initialized = 0;
-        if (AcquireLock() == flag)
+        if (AcquireLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             __onexitbegin_m = (delegate*<void>*)EncodePointer(intPtr.ToPointer());
@@ -972,8 +908,7 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static int _initatexit_app_domain()
     {
-        bool flag = true;
-        if (AcquireLock() == flag)
+        if (AcquireLock())
         {
             IntPtr intPtr = Marshal.AllocHGlobal(256);
             __onexitbegin_app_domain = (delegate*<void>*)EncodePointer(intPtr.ToPointer());

@@ -28,9 +28,8 @@ namespace Speech
         public static double Mean(double[] data)
         {
             double result = 0.0;
-            int i = 0;
             int count = 0;
-            for (i = 0; i < data.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
                 double value = data[i];
                 if (value != 0.0)
@@ -55,9 +54,8 @@ namespace Speech
         {
             double thirdMoment;
             double variance = (thirdMoment = 0.0);
-            int i = 0;
             int count = 0;
-            for (i = 0; i < data.Length; i++)
+            for (int i = 0; i < data.Length; i++)
             {
                 double value = data[i];
                 if (value != 0.0)
@@ -86,15 +84,7 @@ namespace Speech
         [HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            // disposing true and false take the same release path through ReleaseNative.
-            if (disposing)
-            {
-                ReleaseNative();
-            }
-            else
-            {
-                ReleaseNative();
-            }
+            ReleaseNative();
         }
 
         public void Dispose()

@@ -29,7 +29,7 @@ namespace d
     internal class ModuleLoadException : System.Exception
     {
         /// <summary>
-        /// This is the same text ThrowNestedModuleLoadException passes, so keep the two identical.
+        /// The message that ThrowNestedModuleLoadException passes.
         /// </summary>
         public const string Nested = "A nested exception occurred after the primary exception that caused the C++ module to fail to load.\n";
 
